@@ -1,0 +1,8 @@
+namespace PrimitivaGetService.Models
+{
+    public class ErrorResult
+    {
+        public string ErrorCode { get; set; }
+        public string ErrorMessage { get; set; }
+    }
+}
