@@ -66,9 +66,8 @@ namespace PrimitivaGetService.Controllers
                 {
                     var countQuery = query.Item1;
                     var selectQueryPos = countQuery.IndexOf("FROM");
-                    var selectQuery = countQuery.Substring(6, selectQueryPos - 6);
 
-                    countQuery = countQuery.Replace(selectQuery, " COUNT(*) as records ");
+                    countQuery = "SELECT COUNT(*) as records " + countQuery.Substring(selectQueryPos);
                     
                     var sortQueryPos = countQuery.IndexOf(" ORDER BY"); 
                     var limitPos = countQuery.IndexOf(" LIMIT");
