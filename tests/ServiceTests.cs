@@ -66,8 +66,12 @@ namespace PrimitivaGetService.Tests
         [Fact]
         public async Task ApplyGroupsRows()
         {
-            var groups = (await GetAsync("/Tables/sorteo?apply=groupby((estado))&orderby=estado")).GetProperty("value");
-            Assert.Equal("[{\"estado\":\"abierto\"},{\"estado\":\"cerrado\"},{\"estado\":\"anulado\"}]", groups.GetRawText());
+            var groups = await GetAsync("/Tables/sorteo?apply=groupby((estado))&orderby=estado&pagesize=2");
+            Assert.Equal(2, groups.GetProperty("count").GetInt32());
+            Assert.Equal("[{\"estado\":\"abierto\"},{\"estado\":\"cerrado\"}]", groups.GetProperty("value").GetRawText());
+
+            var noGroups = await GetAsync("/Tables/sorteo?apply=filter(numero eq 9)/groupby((estado))");
+            Assert.Equal("[]", noGroups.GetProperty("value").GetRawText());
         }
     }
 }

@@ -65,9 +65,9 @@ namespace PrimitivaGetService.Controllers
                 using (var conn = new MySqlConnection(_connectionString))
                 {
                     var countQuery = query.Item1;
-                    var selectQueryPos = countQuery.IndexOf("FROM");
+                    var selectQueryPos = countQuery.IndexOf(" FROM ");
 
-                    countQuery = "SELECT COUNT(*) as records " + countQuery.Substring(selectQueryPos);
+                    countQuery = "SELECT COUNT(*) as records FROM (SELECT 1" + countQuery.Substring(selectQueryPos);
                     
                     var sortQueryPos = countQuery.IndexOf(" ORDER BY"); 
                     var limitPos = countQuery.IndexOf(" LIMIT");
@@ -79,6 +79,7 @@ namespace PrimitivaGetService.Controllers
                     {
                         countQuery = countQuery.Substring(0,limitPos); 
                     }
+                    countQuery += ") AS counted";
 
                     var recordCounts = await conn.QueryAsync(countQuery, query.Item2).ConfigureAwait(false);
 
