@@ -65,9 +65,9 @@ namespace PrimitivaGetService.Controllers
                 using (var conn = new MySqlConnection(_connectionString))
                 {
                     var countQuery = query.Item1;
-                    var selectQueryPos = countQuery.IndexOf(" FROM ");
+                    var fromPos = countQuery.IndexOf(" FROM ");
 
-                    countQuery = "SELECT COUNT(*) as records FROM (SELECT 1" + countQuery.Substring(selectQueryPos);
+                    countQuery = "SELECT COUNT(*) as records FROM (SELECT 1" + countQuery.Substring(fromPos);
                     
                     var sortQueryPos = countQuery.IndexOf(" ORDER BY"); 
                     var limitPos = countQuery.IndexOf(" LIMIT");
