@@ -58,7 +58,7 @@ namespace PrimitivaGetService.Controllers
             });
             IEnumerable<Object> records = null;
             object result = null;
-            var iPageCount = 0;
+            var pageCount = 0;
             
             try
             {
@@ -85,12 +85,9 @@ namespace PrimitivaGetService.Controllers
 
                     var theRecord = recordCounts.First();
 
-                    var fPageCount = Convert.ToDouble(theRecord.records) / pagesize;
-                    iPageCount = (int)Math.Ceiling(fPageCount);
+                    pageCount = (int)Math.Ceiling(Convert.ToDouble(theRecord.records) / pagesize);
 
-                    var records2 = await conn.QueryAsync(query.Item1, query.Item2).ConfigureAwait(false);
-
-                    records = records2;
+                    records = await conn.QueryAsync(query.Item1, query.Item2).ConfigureAwait(false);
                 }
 
                 if (records != null)
@@ -98,7 +95,7 @@ namespace PrimitivaGetService.Controllers
                     result = new ODataQueryResultList
                     {
                         Page = page,
-                        Count = iPageCount,
+                        Count = pageCount,
                         Value = records.Take(top),
                     };
                 }
