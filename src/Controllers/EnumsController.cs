@@ -15,10 +15,10 @@ namespace PrimitivaGetService.Controllers
     [Route("[controller]")]
     public class EnumsController : ControllerBase
     {
-        private readonly ILogger<TablesController> _logger;
+        private readonly ILogger<EnumsController> _logger;
         private readonly string _connectionString;
 
-        public EnumsController(ILogger<TablesController> logger, IConfiguration configuration)
+        public EnumsController(ILogger<EnumsController> logger, IConfiguration configuration)
         {
             if (configuration == null)
             {
